@@ -14,6 +14,8 @@ namespace EvroDex
 
         public static string familyID;
 
+        public static string siteAddress = Environment.GetEnvironmentVariable("EVRODEX_SITE") ?? "https://congregation.example";
+
     }
 
 
@@ -27,7 +29,7 @@ namespace EvroDex
 
             FormUrlEncodedContent baseContent = new FormUrlEncodedContent(values);
 
-            string baseUrl = "https://congregation.example/partners/welcome";
+            string baseUrl = Globals.siteAddress + "/partners/welcome";
 
             var response = await httpClient.PostAsync(baseUrl + "/" + mthd, baseContent);
             var responseStr = await response.Content.ReadAsStringAsync();

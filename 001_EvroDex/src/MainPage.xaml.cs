@@ -19,7 +19,7 @@ namespace EvroDex
 
         public MainPage()
         {
-           
+            InitializeComponent();
             globalMethods = new GlobalMethods();
             // Configure the layout
             Image appIcon = new Image() { Source = "logo.jpg" };

@@ -15,11 +15,11 @@ namespace EvroDex
         public TabsPage()
         {
             GlobalMethods methods = new GlobalMethods();
-            string dccAddress = "https://congregation.example/dcc/checkin/index/" + Globals.familyID;
+            string dccAddress = Globals.siteAddress + "/dcc/checkin/index/" + Globals.familyID;
 
             if(Globals.familyID == "0")
             {
-                dccAddress = "https://congregation.example/dcc/#register";
+                dccAddress = Globals.siteAddress + "/dcc/#register";
             }
 
             InitializeComponent();
@@ -33,11 +33,11 @@ namespace EvroDex
             }
             else
             {
-                this.directoryView.Source = "https://congregation.example/partners/directory/index/mobile/" + Globals.familyID;
+                this.directoryView.Source = Globals.siteAddress + "/partners/directory/index/mobile/" + Globals.familyID;
             }
 
-            this.sermonView.Source = "https://congregation.example/partners/outlines/index/mobile";
-            this.announcementsView.Source = "https://congregation.example/partners/announcements";
+            this.sermonView.Source = Globals.siteAddress + "/partners/outlines/index/mobile";
+            this.announcementsView.Source = Globals.siteAddress + "/partners/announcements";
 
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(10), () =>
             {
