@@ -83,7 +83,7 @@ namespace ConsolePhone
         {
             string[] words = line.Trim().Split(' ', 2);
             string rest = words.Length > 1 ? words[1] : "";
-            var views = Views(shown is TabbedPage tabs ? tabs.CurrentPage : shown).ToList();
+            var views = Views(OnTab).ToList();
 
             if (words[0] == "type" && rest.Contains('=') && views.OfType<Entry>().FirstOrDefault(e => e.Placeholder == rest.Split('=')[0]) is Entry entry)
             {
@@ -101,9 +101,10 @@ namespace ConsolePhone
             {
                 shown.Navigation.PopAsync();
             }
-            else if (words[0] == "location" && rest.Split(' ') is string[] at && at.Length == 2)
+            else if (words[0] == "location" && rest.Split(' ') is string[] at && at.Length == 2
+                && double.TryParse(at[0], out double latitude) && double.TryParse(at[1], out double longitude))
             {
-                Geolocation.Current = new Location(double.Parse(at[0]), double.Parse(at[1]));
+                Geolocation.Current = new Location(latitude, longitude);
             }
             else
             {
@@ -131,6 +132,9 @@ namespace ConsolePhone
             }
         }
 
+        // The page whose views are on screen: a TabbedPage's current tab.
+        Page OnTab => shown is TabbedPage tabs ? tabs.CurrentPage : shown;
+
         static IEnumerable<Page> Pages(Page page)
         {
             var inside = page is NavigationPage navigation ? navigation.Navigation.NavigationStack
@@ -154,7 +158,7 @@ namespace ConsolePhone
             {
                 lines.Add("tabs: " + string.Join(" ", tabs.Children.Select(p => p == tabs.CurrentPage ? "[" + p.Title + "]" : p.Title)));
             }
-            foreach (Element view in Views(shown is TabbedPage tabbed ? tabbed.CurrentPage : shown))
+            foreach (Element view in Views(OnTab))
             {
                 switch (view)
                 {
@@ -183,11 +187,7 @@ namespace ConsolePhone
             }
         }
 
-        // IPlatformServices: real bodies where Xamarin.Forms calls them here.
-
-        public bool IsInvokeRequired => Thread.CurrentThread != thread;
-
-        public string RuntimePlatform => "ConsolePhone";
+        // IPlatformServices: real bodies where Xamarin.Forms calls them here, and the main thread.
 
         public OSAppTheme RequestedTheme => OSAppTheme.Light;
 
@@ -199,11 +199,6 @@ namespace ConsolePhone
         public Assembly[] GetAssemblies()
         {
             return AppDomain.CurrentDomain.GetAssemblies();
-        }
-
-        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
-        {
-            return size == NamedSize.Micro ? 10 : size == NamedSize.Small ? 12 : size == NamedSize.Large ? 22 : 14;
         }
 
         public void StartTimer(TimeSpan interval, Func<bool> callback)
@@ -226,6 +221,12 @@ namespace ConsolePhone
         {
             return new ResourceDictionary();
         }
+
+        public bool IsInvokeRequired => throw new NotSupportedException();
+
+        public string RuntimePlatform => throw new NotSupportedException();
+
+        public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => throw new NotSupportedException();
 
         public Ticker CreateTicker() => throw new NotSupportedException();
 

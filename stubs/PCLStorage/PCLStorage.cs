@@ -57,7 +57,6 @@ namespace PCLStorage
         {
             return Task.Run(() =>
             {
-                Directory.CreateDirectory(path);
                 string file = Path.Combine(path, desiredName);
                 new FileStream(file, FileMode.OpenOrCreate).Dispose();
                 return (IFile)new StoredFile(file);
