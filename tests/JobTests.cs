@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -15,6 +14,7 @@ public class JobTests : IDisposable
 {
     const string Church = "location 39.3415 -84.2155";
     static readonly StringWriter site = new StringWriter();
+    static readonly TextWriter siteOutput = TextWriter.Synchronized(site);
     static readonly string storage = Directory.CreateTempSubdirectory().FullName;
     static readonly string address;
 
@@ -27,7 +27,7 @@ public class JobTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", storage);
         address = "http://127.0.0.1:" + port;
         Environment.SetEnvironmentVariable("EVRODEX_SITE", address);
-        new Site(Path.Combine(AppContext.BaseDirectory, "families.csv"), port, TextWriter.Synchronized(site)).Start();
+        new Site(Path.Combine(AppContext.BaseDirectory, "families.csv"), port, siteOutput).Start();
     }
 
     readonly StringWriter screen = new StringWriter();
@@ -37,7 +37,7 @@ public class JobTests : IDisposable
     public JobTests()
     {
         Console.SetOut(screen);
-        lock (site)
+        lock (siteOutput)
         {
             site.GetStringBuilder().Clear();
         }
@@ -90,7 +90,7 @@ public class JobTests : IDisposable
 
     string SiteWrote()
     {
-        lock (site)
+        lock (siteOutput)
         {
             return site.ToString();
         }
