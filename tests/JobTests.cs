@@ -17,6 +17,7 @@ public class JobTests : IDisposable
     static readonly TextWriter siteOutput = TextWriter.Synchronized(site);
     static readonly string storage = Directory.CreateTempSubdirectory().FullName;
     static readonly string address;
+    static readonly Site server;
 
     static JobTests()
     {
@@ -27,7 +28,8 @@ public class JobTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", storage);
         address = "http://127.0.0.1:" + port;
         Environment.SetEnvironmentVariable("EVRODEX_SITE", address);
-        new Site(Path.Combine(AppContext.BaseDirectory, "families.csv"), port, siteOutput).Start();
+        server = new Site(Path.Combine(AppContext.BaseDirectory, "families.csv"), port, siteOutput);
+        server.Start();
     }
 
     readonly StringWriter screen = new StringWriter();
@@ -197,13 +199,13 @@ public class JobTests : IDisposable
     public void AMemberAtTheChurchIsCheckedIn()
     {
         Do(Church, "type Family Passcode=grace", "tap Go!");
-        See("label: 39.3415 -84.2155 1\nlabel: At church  Checked in");
         See("alert: Success! | You have been checked in! | Ok");
+        See("label: 39.3415 -84.2155 1\nlabel: At church  Checked in");
         Assert.Contains("check-in of family 12", SiteWrote());
     }
 
     [Fact]
-    public void AMemberIsCheckedInOncePerArrival()
+    public void AMemberIsCheckedInOncePerArrivalAndAgainAfterAFailedCheckIn()
     {
         Do("location 39.1 -84.5", "type Family Passcode=grace", "tap Go!");
         See("label: 39.1 -84.5 1\nlabel: Not at church");
@@ -212,9 +214,19 @@ public class JobTests : IDisposable
         See("label: 39.3415 -84.2155 3\nlabel: At church \n", 15);
         Do("location 39.1 -84.5");
         See("label: 39.1 -84.5 4\nlabel: Not at church", 15);
-        Do(Church);
-        See("label: 39.3415 -84.2155 5\nlabel: At church  Checked in", 15);
-        See("alert: Success! | You have been checked in! | Ok");
+        server.Stop();
+        try
+        {
+            Do(Church);
+            See("label: 39.3415 -84.2155 5\nlabel: At church \n", 15);
+            See("[loading done]");
+        }
+        finally
+        {
+            server.Start();
+        }
+        See("alert: Success! | You have been checked in! | Ok", 15);
+        See("label: 39.3415 -84.2155 6\nlabel: At church  Checked in");
         Assert.Equal(2, SiteWrote().Split("check-in of family 12").Length - 1);
     }
 }

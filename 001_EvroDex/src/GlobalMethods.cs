@@ -25,20 +25,25 @@ namespace EvroDex
         {
             UserDialogs.Instance.ShowLoading("Please wait...");
 
-            HttpClient httpClient = new HttpClient();
+            try
+            {
+                HttpClient httpClient = new HttpClient();
 
-            FormUrlEncodedContent baseContent = new FormUrlEncodedContent(values);
+                FormUrlEncodedContent baseContent = new FormUrlEncodedContent(values);
 
-            string baseUrl = Globals.siteAddress + "/partners/welcome";
+                string baseUrl = Globals.siteAddress + "/partners/welcome";
 
-            var response = await httpClient.PostAsync(baseUrl + "/" + mthd, baseContent);
-            var responseStr = await response.Content.ReadAsStringAsync();
+                var response = await httpClient.PostAsync(baseUrl + "/" + mthd, baseContent);
+                var responseStr = await response.Content.ReadAsStringAsync();
 
-            Dictionary<string, string> result = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseStr);
+                Dictionary<string, string> result = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseStr);
 
-            UserDialogs.Instance.HideLoading();
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                UserDialogs.Instance.HideLoading();
+            }
         }
 
         public async Task SaveSettings()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -41,8 +42,12 @@ namespace EvroDex
 
             Xamarin.Forms.Device.StartTimer(TimeSpan.FromSeconds(10), () =>
             {
+                // Return false to stop the timer once the page has been left, true to continue it
+                if (Parent == null)
+                {
+                    return false;
+                }
                 GetCurrentLocation();
-                // Return true to continue the timer or false to stop the timer
                 return true;
             });
         }
@@ -72,8 +77,8 @@ namespace EvroDex
 
                 if (location != null)
                 {
-                    string lat = location.Latitude.ToString();
-                    string lng = location.Longitude.ToString();
+                    string lat = location.Latitude.ToString(CultureInfo.InvariantCulture);
+                    string lng = location.Longitude.ToString(CultureInfo.InvariantCulture);
 
                     count = count + 1;
 
@@ -85,8 +90,6 @@ namespace EvroDex
                         statusLabel.Text = "At church ";
                         if (atChurch == false)
                         {
-                            statusLabel.Text = statusLabel.Text + " Checked in";
-
                             atChurch = true;
 
 
@@ -96,6 +99,7 @@ namespace EvroDex
 
                             if (result.ContainsKey("added"))
                             {
+                                statusLabel.Text = statusLabel.Text + " Checked in";
                                 await DisplayAlert("Success!", "You have been checked in!", "Ok");
                             }
                         }
@@ -119,6 +123,8 @@ namespace EvroDex
             }
             catch (Exception)
             {
+                // The check-in failed: try it again at the next reading
+                atChurch = false;
             }
         }
         

@@ -37,6 +37,12 @@ namespace CongregationSite
             });
         }
 
+        // Takes the site off the network (as when it is down) until it is started again.
+        public void Stop()
+        {
+            listener.Stop();
+        }
+
         void Answer(HttpListenerContext context)
         {
             var form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
