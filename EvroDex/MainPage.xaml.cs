@@ -103,9 +103,7 @@ namespace EvroDex
             {
                 Dictionary<string, string> data = new Dictionary<string, string> { { "password", passcode.Text } };
 
-                GlobalMethods methods = new GlobalMethods();
-
-                Dictionary<string, string> result = await methods.callAjax("mobileLogin", data);
+                Dictionary<string, string> result = await globalMethods.callAjax("mobileLogin", data);
 
                 if (result.ContainsKey("id"))
                 {
@@ -137,9 +135,7 @@ namespace EvroDex
             {
                 Dictionary<string, string> data = new Dictionary<string, string> { { "email", email.Text } };
 
-                GlobalMethods methods = new GlobalMethods();
-
-                Dictionary<string, string> result = await methods.callAjax("sendPasscode", data);
+                Dictionary<string, string> result = await globalMethods.callAjax("sendPasscode", data);
 
                 if (result.ContainsKey("success"))
                 {

@@ -15,7 +15,6 @@ namespace EvroDex
     {
         public TabsPage()
         {
-            GlobalMethods methods = new GlobalMethods();
             string dccAddress = Globals.siteAddress + "/dcc/checkin/index/" + Globals.familyID;
 
             if(Globals.familyID == "0")
